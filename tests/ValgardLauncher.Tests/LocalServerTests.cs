@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using Xunit;
+
+public class LocalServerTests
+{
+    // Sends a request and answers the status and body, 4xx and 5xx included.
+    internal static string Send(string method, string url, string body, out int status)
+    {
+        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+        request.Method = method; request.Proxy = null;
+        if (body != null)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(body);
+            request.ContentLength = bytes.Length;
+            using (Stream stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
+        }
+        HttpWebResponse response;
+        try { response = (HttpWebResponse)request.GetResponse(); }
+        catch (WebException error) when (error.Response != null) { response = (HttpWebResponse)error.Response; }
+        using (response) using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+        {
+            status = (int)response.StatusCode;
+            return reader.ReadToEnd();
+        }
+    }
+
+    [Fact]
+    public void ServesTheGameAndRefusesLinksItMayNotOpen()
+    {
+        int status;
+        using (ValgardLocalServer server = new ValgardLocalServer(AppDomain.CurrentDomain.BaseDirectory, 38290))
+        {
+            server.Start();
+            Assert.Contains("<title>Вальгрейм</title>", Send("GET", "http://127.0.0.1:38290/", null, out status));
+            Assert.Equal(200, status);
+            Send("GET", "http://127.0.0.1:38290/missing.js", null, out status);
+            Assert.Equal(404, status);
+            foreach (string link in new[] { "ftp://valgreim.example/", "javascript:alert(1)" })
+            {
+                Assert.Equal("Не удалось открыть ссылку.", Send("POST", "http://127.0.0.1:38290/desktop/open", "{\"url\":\"" + link + "\"}", out status));
+                Assert.Equal(400, status);
+            }
+            server.Stop();
+            Assert.False(server.Running);
+        }
+    }
+}
