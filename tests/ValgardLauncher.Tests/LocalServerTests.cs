@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 public class LocalServerTests
@@ -24,6 +25,17 @@ public class LocalServerTests
         {
             status = (int)response.StatusCode;
             return reader.ReadToEnd();
+        }
+    }
+
+    // Waits up to a minute for a server to answer the address, then answers the body.
+    internal static string WaitFor(string url)
+    {
+        int status;
+        for (int tries = 0; ; tries++)
+        {
+            try { return Send("GET", url, null, out status); }
+            catch (WebException) when (tries < 300) { Thread.Sleep(200); }
         }
     }
 
