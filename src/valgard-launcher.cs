@@ -175,6 +175,7 @@ internal static class DesktopServices
     private static void DownloadInstaller()
     {
         string partial = null;
+        string feedUrl = Environment.GetEnvironmentVariable("VALGARD_FEED_URL") ?? FeedUrl;
         try
         {
             System.Collections.Generic.Dictionary<string, object> feed;
@@ -182,7 +183,7 @@ internal static class DesktopServices
             {
                 client.Proxy = null;
                 client.Encoding = System.Text.Encoding.UTF8;
-                feed = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(client.DownloadString(FeedUrl));
+                feed = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(client.DownloadString(feedUrl));
             }
             System.Collections.Generic.Dictionary<string, object> downloads = (System.Collections.Generic.Dictionary<string, object>)feed["downloads"];
             System.Collections.Generic.Dictionary<string, object> release = (System.Collections.Generic.Dictionary<string, object>)downloads["windows"];
@@ -193,7 +194,7 @@ internal static class DesktopServices
             string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValgardDesktop", "Updates");
             Directory.CreateDirectory(root);
             partial = Path.Combine(root, Guid.NewGuid().ToString("N") + ".part");
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://downloads.example/shore/downloads/" + fileName);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(feedUrl), fileName));
             request.Proxy = null; request.Timeout = 30000; request.ReadWriteTimeout = 30000;
             using (WebResponse response = request.GetResponse())
             using (Stream source = response.GetResponseStream())

@@ -6,7 +6,7 @@ using Xunit;
 
 public class LauncherStartTests
 {
-    private static readonly string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
+    internal static readonly string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
 
     private static Process Run(string file, string arguments, string dataHome)
     {
