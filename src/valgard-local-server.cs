@@ -9,11 +9,13 @@ internal sealed class ValgardLocalServer : IDisposable
 {
     private readonly HttpListener listener = new HttpListener();
     private readonly string assets;
+    private readonly string origin;
 
     internal ValgardLocalServer(string root, int port)
     {
         assets = Path.Combine(root, "Valgard.assets");
-        listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        origin = "http://127.0.0.1:" + port;
+        listener.Prefixes.Add(origin + "/");
     }
 
     internal bool Running { get { return listener.IsListening; } }
@@ -30,13 +32,10 @@ internal sealed class ValgardLocalServer : IDisposable
 
     private void Accept(IAsyncResult result)
     {
-        HttpListenerContext context;
-        try
-        {
-            context = listener.EndGetContext(result);
-            listener.BeginGetContext(Accept, null);
-        }
-        catch (Exception) { return; }
+        HttpListenerContext context = null;
+        try { context = listener.EndGetContext(result); } catch (Exception) { }
+        try { listener.BeginGetContext(Accept, null); } catch (Exception) { }
+        if (context == null) return;
         HttpListenerRequest request = context.Request;
         int status = 200;
         string type = "application/json; charset=utf-8";
@@ -44,7 +43,8 @@ internal sealed class ValgardLocalServer : IDisposable
         try
         {
             string path = request.Url.AbsolutePath;
-            if (request.HttpMethod == "POST" && path == "/desktop/open")
+            if (request.HttpMethod == "POST" && request.Headers["Origin"] != origin) { status = 403; type = "text/plain; charset=utf-8"; body = Encoding.UTF8.GetBytes("Запрос не со страницы игры."); }
+            else if (request.HttpMethod == "POST" && path == "/desktop/open")
             {
                 using (StreamReader reader = new StreamReader(request.InputStream, Encoding.UTF8)) DesktopServices.OpenExternal(reader.ReadToEnd());
                 status = 204; body = new byte[0];
@@ -82,6 +82,6 @@ internal sealed class ValgardLocalServer : IDisposable
             context.Response.OutputStream.Write(body, 0, body.Length);
             context.Response.Close();
         }
-        catch (Exception) { }
+        catch (Exception) { context.Response.Abort(); }
     }
 }

@@ -7,11 +7,13 @@ using Xunit;
 
 public class LocalServerTests
 {
-    // Sends a request and answers the status and body, 4xx and 5xx included.
-    internal static string Send(string method, string url, string body, out int status)
+    // Sends a request, a POST from the page's own origin unless another is given, and answers the status and body,
+    // 4xx and 5xx included.
+    internal static string Send(string method, string url, string body, out int status, string origin = null)
     {
         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
         request.Method = method; request.Proxy = null;
+        if (method == "POST") request.Headers["Origin"] = origin ?? new Uri(url).GetLeftPart(UriPartial.Authority);
         if (body != null)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(body);
@@ -55,6 +57,8 @@ public class LocalServerTests
                 Assert.Equal("Не удалось открыть ссылку.", Send("POST", "http://127.0.0.1:38290/desktop/open", "{\"url\":\"" + link + "\"}", out status));
                 Assert.Equal(400, status);
             }
+            Send("POST", "http://127.0.0.1:38290/desktop/open", "{\"url\":\"https://valgreim.example/\"}", out status, "https://elsewhere.example");
+            Assert.Equal(403, status);
             server.Stop();
             Assert.False(server.Running);
         }
