@@ -19,7 +19,7 @@ internal static class ValgardLauncher
     {
         Application.EnableVisualStyles();
         SetCurrentProcessExplicitAppUserModelID("Valgreim.Desktop");
-        bool startedByUser;
+        bool firstInstance;
         bool qa = Array.IndexOf(arguments, "--qa") >= 0;
         int serverPort = qa ? 38278 : 37731;
         if (qa)
@@ -32,9 +32,9 @@ internal static class ValgardLauncher
                 }
             }
         }
-        using (Mutex mutex = new Mutex(true, qa ? "Local\\ValgardDesktopQA" + serverPort : "Local\\ValgardDesktop", out startedByUser))
+        using (Mutex mutex = new Mutex(true, qa ? "Local\\ValgardDesktopQA" + serverPort : "Local\\ValgardDesktop", out firstInstance))
         {
-        if (!startedByUser)
+        if (!firstInstance)
         {
             MessageBox.Show("Вальгрейм уже открыт. Перейдите в окно игры на панели задач.", "Вальгрейм", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
