@@ -69,16 +69,16 @@ internal static class ValgardLauncher
                 start.UseShellExecute = false;
                 using (Process browserProcess = Process.Start(start))
                 {
-                    IntPtr styledWindow = IntPtr.Zero;
+                    IntPtr windowWithIcon = IntPtr.Zero;
                     while (server.Running && !DesktopServices.ExitRequested)
                     {
                         browserProcess.Refresh();
                         if (browserProcess.HasExited) break;
-                        if (browserProcess.MainWindowHandle != IntPtr.Zero && styledWindow != browserProcess.MainWindowHandle)
+                        if (browserProcess.MainWindowHandle != IntPtr.Zero && windowWithIcon != browserProcess.MainWindowHandle)
                         {
-                            styledWindow = browserProcess.MainWindowHandle;
-                            SendMessage(styledWindow, 0x0080, IntPtr.Zero, shortcutIcon.Handle); // WM_SETICON, ICON_SMALL
-                            SendMessage(styledWindow, 0x0080, new IntPtr(1), shortcutIcon.Handle); // WM_SETICON, ICON_BIG
+                            windowWithIcon = browserProcess.MainWindowHandle;
+                            SendMessage(windowWithIcon, 0x0080, IntPtr.Zero, shortcutIcon.Handle); // WM_SETICON, ICON_SMALL
+                            SendMessage(windowWithIcon, 0x0080, new IntPtr(1), shortcutIcon.Handle); // WM_SETICON, ICON_BIG
                         }
                         Thread.Sleep(200);
                     }
