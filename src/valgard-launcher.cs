@@ -45,8 +45,8 @@ internal static class ValgardLauncher
             if (!File.Exists(Path.Combine(root, "Valgard.assets"))) throw new FileNotFoundException("Не найден файл игры. Запустите установщик Вальгрейма ещё раз.");
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             ServicePointManager.DefaultConnectionLimit = 32;
-            int minimum, ports; ThreadPool.GetMinThreads(out minimum, out ports);
-            ThreadPool.SetMinThreads(Math.Max(32, minimum), Math.Max(32, ports));
+            int workerThreads, completionPortThreads; ThreadPool.GetMinThreads(out workerThreads, out completionPortThreads);
+            ThreadPool.SetMinThreads(Math.Max(32, workerThreads), Math.Max(32, completionPortThreads));
             string browser = FindBrowser();
             if (browser == null) throw new InvalidOperationException("Для окна игры нужен Microsoft Edge. Установите его с microsoft.com/edge и откройте Вальгрейм ещё раз.");
             string profile = qa
