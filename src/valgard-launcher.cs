@@ -90,7 +90,6 @@ internal static class ValgardLauncher
         }
         catch (Exception error)
         {
-            string message = error.Message;
             try
             {
                 string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValgardDesktop");
@@ -98,7 +97,7 @@ internal static class ValgardLauncher
                 File.WriteAllText(Path.Combine(directory, "last-error.txt"), error.ToString());
             }
             catch { }
-            MessageBox.Show(message, "Вальгрейм", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(error.Message, "Вальгрейм", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
         finally { mutex.ReleaseMutex(); }
         }
